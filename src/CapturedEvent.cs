@@ -8,5 +8,5 @@ public record struct CapturedEvent(
     long Tick,
     int Channel,
     CapturedEventType Type,
-    int Value1,
-    int Value2);
+    int Value1 = 0,
+    int Value2 = 0);

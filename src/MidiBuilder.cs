@@ -243,10 +243,10 @@ public class MidiBuilder
                         deltaTime = 0;
 
                         // Also send note-off
-                        var noteOff = new NoteOffEvent((SevenBitNumber)(byte)activeNote, (SevenBitNumber)0);
-                        noteOff.Channel = (FourBitNumber)(byte)midiChannel;
-                        noteOff.DeltaTime = 0;
-                        trackEvents.Add(noteOff);
+                        var sustainNoteOff = new NoteOffEvent((SevenBitNumber)(byte)activeNote, (SevenBitNumber)0);
+                        sustainNoteOff.Channel = (FourBitNumber)(byte)midiChannel;
+                        sustainNoteOff.DeltaTime = 0;
+                        trackEvents.Add(sustainNoteOff);
 
                         // Release sustain
                         var sustainOff = new ControlChangeEvent((SevenBitNumber)64, (SevenBitNumber)0);
