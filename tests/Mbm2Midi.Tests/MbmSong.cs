@@ -11,20 +11,23 @@ namespace Mbm2Midi.Tests;
 /// </summary>
 public class MbmSong
 {
-    public static readonly byte[] Strings1Voice = [97, 97, 27, 0, 148, 84, 20, 6, 14];
-
     public MBMHeader Header { get; } = new() { StartTempo = 6, GlobalChipMode = 2, TrackName = "Test Song", LoopPosition = 0xFF };
     public bool EditMode { get; set; }
     public byte[] Positions { get; set; } = [1];
     public List<byte[]> Patterns { get; } = [];
     public string Folder { get; } = Directory.CreateTempSubdirectory("mbm2midi-").FullName;
     public string InputPath => Path.Combine(Folder, "song.mbm");
+    /// <summary>
+    /// Where the program writes by default: beside the input, with the extension .mid.
+    /// </summary>
+    public string OutputPath => Path.Combine(Folder, "song.mid");
 
     public MbmSong()
     {
         // Every channel plays on MSX-Audio; instrument 1 is the "Strings 1" voice (GM 48).
         Array.Fill(Header.ChannelChipSet, (byte)1);
-        for (int j = 0; j < 9; j++) Header.VoiceDataAudio[0, j] = Strings1Voice[j];
+        var strings1 = MbmConstants.AudioVoicePresets.Single(p => p.Name == "Strings 1").Data;
+        for (int j = 0; j < 9; j++) Header.VoiceDataAudio[0, j] = strings1[j];
         Header.StartInstrumentsAudio[0] = 1;
     }
 
@@ -102,7 +105,7 @@ public class MbmSong
     {
         var run = Run([Save(), .. options]);
         Assert.True(run.ExitCode == 0, run.Error);
-        return new MidiFile(Path.ChangeExtension(InputPath, ".mid"), false);
+        return new MidiFile(OutputPath, false);
     }
 
     /// <summary>

@@ -16,10 +16,9 @@ public class ProgramTests
         var run = Run(song.Save());
 
         Assert.Equal(0, run.ExitCode);
-        string midPath = Path.Combine(song.Folder, "song.mid");
-        Assert.Contains($"Written: {midPath}", run.Output);
+        Assert.Contains($"Written: {song.OutputPath}", run.Output);
         Assert.Matches(@"MIDI: 11 tracks, \d+ events", run.Output);
-        var midi = new MidiFile(midPath, false);
+        var midi = new MidiFile(song.OutputPath, false);
         Assert.Equal(1, midi.FileFormat);
         Assert.Equal(11, midi.Tracks);
         Assert.Equal(60, midi.DeltaTicksPerQuarterNote);
@@ -41,7 +40,7 @@ public class ProgramTests
 
         Assert.Equal(0, run.ExitCode);
         Assert.Equal(50, new MidiFile(output, false).DeltaTicksPerQuarterNote);
-        Assert.False(File.Exists(Path.Combine(song.Folder, "song.mid")));
+        Assert.False(File.Exists(song.OutputPath));
     }
 
     [Fact]
@@ -57,9 +56,9 @@ public class ProgramTests
 
         Assert.Equal([73], Programs("--chip", "msx-music"));
         Assert.Equal([48], Programs("--chip", "msx-audio"));
-        var audioBytes = File.ReadAllBytes(Path.ChangeExtension(song.InputPath, ".mid"));
+        var audioBytes = File.ReadAllBytes(song.OutputPath);
         song.Convert("--chip-mode", "audio");
-        Assert.Equal(audioBytes, File.ReadAllBytes(Path.ChangeExtension(song.InputPath, ".mid")));
+        Assert.Equal(audioBytes, File.ReadAllBytes(song.OutputPath));
     }
 
     [Fact]
@@ -98,7 +97,7 @@ public class ProgramTests
 
         Assert.Equal(1, run.ExitCode);
         Assert.StartsWith("Error: ", run.Error);
-        Assert.False(File.Exists(Path.ChangeExtension(song.InputPath, ".mid")));
+        Assert.False(File.Exists(song.OutputPath));
     }
 
     [Fact]

@@ -39,7 +39,7 @@ public class RuleTests
         File.WriteAllBytes(song.InputPath, bytes);
 
         Assert.Equal(0, Run(song.InputPath).ExitCode);
-        var midi = new MidiFile(Path.ChangeExtension(song.InputPath, ".mid"), false);
+        var midi = new MidiFile(song.OutputPath, false);
         Assert.Equal([(102L, 1, 63, 127)], NoteOns(midi, 1));
     }
 
