@@ -111,8 +111,9 @@ public class MbmSimulator {
 
         // 48 is the neutral transpose: TransposeNote adds it and then subtracts 48 again.
         transposeValue = 48;
+        // Two ticks is the fastest step: one to decode it and one to play it, as with tempo command 23.
         speed = mbmFile.Header.StartTempo;
-        if (speed < 1) speed = 1;
+        if (speed < 2) speed = 2;
         // Together with the cleared stepBuffer, the first Update lands on an event tick that plays
         // nothing. The first step is decoded speed-1 ticks later.
         speedCount = speed - 1;
@@ -511,7 +512,7 @@ public class MbmSimulator {
         } else if (cmd == 24) {
             // Step 15 makes the next decode move to the next position.
             step = 15;
-        } else if (cmd >= 28 && cmd >= 49) {
+        } else if (cmd >= 28 && cmd <= 49) {
             transposeValue = cmd - 7;
         }
     }

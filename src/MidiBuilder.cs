@@ -97,7 +97,10 @@ public class MidiBuilder
             // Delta is measured from the last emitted event, not the last seen one; every branch
             // that writes an event must update lastTick and zero deltaTime before writing another
             // at the same tick.
-            long deltaTime = ev.Tick - lastTick;
+            // A sustain release sets lastTick one tick ahead, so an event at the sustain's own tick
+            // goes out with the release.
+            long eventTick = Math.Max(ev.Tick, lastTick);
+            long deltaTime = eventTick - lastTick;
 
             switch (ev.Type)
             {
@@ -114,7 +117,7 @@ public class MidiBuilder
                         progChange.Channel = (FourBitNumber)(byte)midiChannel;
                         progChange.DeltaTime = deltaTime;
                         trackEvents.Add(progChange);
-                        lastTick = ev.Tick;
+                        lastTick = eventTick;
                         // The delay has been spent on the program change, so any later event for
                         // this same captured event must go out with delta 0.
                         deltaTime = 0;
@@ -129,6 +132,17 @@ public class MidiBuilder
                     if (midiNote < 0 || midiNote > 127)
                         break;
 
+                    // A note still sounding is released before the new one starts
+                    if (activeNote >= 0)
+                    {
+                        var prevNoteOff = new NoteOffEvent((SevenBitNumber)(byte)activeNote, (SevenBitNumber)0);
+                        prevNoteOff.Channel = (FourBitNumber)(byte)midiChannel;
+                        prevNoteOff.DeltaTime = deltaTime;
+                        trackEvents.Add(prevNoteOff);
+                        lastTick = eventTick;
+                        deltaTime = 0;
+                    }
+
                     // Ensure instrument is set
                     if (!instrumentSet)
                     {
@@ -138,7 +152,7 @@ public class MidiBuilder
                         progChange.Channel = (FourBitNumber)(byte)midiChannel;
                         progChange.DeltaTime = deltaTime;
                         trackEvents.Add(progChange);
-                        lastTick = ev.Tick;
+                        lastTick = eventTick;
                         deltaTime = 0;
                         instrumentSet = true;
                     }
@@ -151,7 +165,7 @@ public class MidiBuilder
                         bendReset.Channel = (FourBitNumber)(byte)midiChannel;
                         bendReset.DeltaTime = deltaTime;
                         trackEvents.Add(bendReset);
-                        lastTick = ev.Tick;
+                        lastTick = eventTick;
                         deltaTime = 0;
                     }
 
@@ -162,7 +176,7 @@ public class MidiBuilder
                     noteOn.Channel = (FourBitNumber)(byte)midiChannel;
                     noteOn.DeltaTime = deltaTime;
                     trackEvents.Add(noteOn);
-                    lastTick = ev.Tick;
+                    lastTick = eventTick;
                     activeNote = midiNote;
                     currentNote[channel] = ev.Value1;
                     break;
@@ -177,7 +191,7 @@ public class MidiBuilder
                     noteOff.Channel = (FourBitNumber)(byte)midiChannel;
                     noteOff.DeltaTime = deltaTime;
                     trackEvents.Add(noteOff);
-                    lastTick = ev.Tick;
+                    lastTick = eventTick;
                     activeNote = -1;
                     break;
 
@@ -190,7 +204,7 @@ public class MidiBuilder
                     volCc.Channel = (FourBitNumber)(byte)midiChannel;
                     volCc.DeltaTime = deltaTime;
                     trackEvents.Add(volCc);
-                    lastTick = ev.Tick;
+                    lastTick = eventTick;
                     break;
 
                 case CapturedEventType.PitchBend:
@@ -205,7 +219,7 @@ public class MidiBuilder
                     pitchBend.Channel = (FourBitNumber)(byte)midiChannel;
                     pitchBend.DeltaTime = deltaTime;
                     trackEvents.Add(pitchBend);
-                    lastTick = ev.Tick;
+                    lastTick = eventTick;
                     break;
 
                 case CapturedEventType.NoteLink:
@@ -225,8 +239,10 @@ public class MidiBuilder
                         slidePb.Channel = (FourBitNumber)(byte)midiChannel;
                         slidePb.DeltaTime = deltaTime;
                         trackEvents.Add(slidePb);
-                        lastTick = ev.Tick;
+                        lastTick = eventTick;
                         currentNote[channel] = ev.Value1;
+                        // Tracked in PitchBend units (64 wheel steps each), so the next note resets it.
+                        currentPitchBend = bendValue / 64;
                     }
                     break;
 
@@ -258,7 +274,7 @@ public class MidiBuilder
 
                         // The sustain release goes out one tick after the event, so lastTick must
                         // include that tick or the next delta would be one too long.
-                        lastTick = ev.Tick + 1;
+                        lastTick = eventTick + 1;
                         activeNote = -1;
                     }
                     break;

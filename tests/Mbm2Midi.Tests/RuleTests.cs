@@ -61,21 +61,23 @@ public class RuleTests
     [Fact]
     public void TransposeWrapsNotesFromTheNextDecodedStep()
     {
-        // Command 49 transposes six semitones down: MBM note 1 wraps to 91 (MIDI 114).
+        // Commands 28..49 transpose: MBM note 1 wraps to 70 (MIDI 93) under 28 and to 91 (MIDI
+        // 114) under 49. Command 50 is no transpose.
         var song = new MbmSong();
-        song.Patterns.Add(Pattern(Step((0, 1), (12, 49)), Step((0, 1))));
+        song.Patterns.Add(Pattern(Step((0, 1), (12, 28)), Step((0, 1), (12, 49)), Step((0, 1), (12, 50)), Step((0, 1))));
 
-        Assert.Equal([24, 114], Notes(song.Convert()));
+        Assert.Equal([24, 93, 114, 114], Notes(song.Convert()));
     }
 
     [Fact]
     public void TempoCommandSetsTicksPerStep()
     {
-        // Command 20 gives 25 - 20 = 5 ticks a step.
+        // Start tempo 1 plays at the fastest 2 ticks a step; command 20 gives 25 - 20 = 5.
         var song = new MbmSong();
+        song.Header.StartTempo = 1;
         song.Patterns.Add(Pattern(Step((0, 37), (12, 20)), Step((0, 40)), Step((0, 44))));
 
-        Assert.Equal([6L, 11, 16], NoteOns(song.Convert(), 1).Select(n => n.Tick));
+        Assert.Equal([2L, 7, 12], NoteOns(song.Convert(), 1).Select(n => n.Tick));
     }
 
     [Fact]
@@ -136,23 +138,31 @@ public class RuleTests
     [Fact]
     public void NoteLinkBendsFromSoundingNote()
     {
-        // Code 190 links one semitone up: 8192 + 4096.
+        // Code 190 links one semitone up: 8192 + 4096. The next note starts from the centre.
         var song = new MbmSong();
-        song.Patterns.Add(Pattern(Step((0, 37)), Step((0, 190))));
+        song.Patterns.Add(Pattern(Step((0, 37)), Step((0, 190)), Step((0, 40))));
 
-        Assert.Equal([12288], song.Convert().Events[1].OfType<PitchWheelChangeEvent>().Select(e => e.Pitch));
+        Assert.Equal([12288, 8192], song.Convert().Events[1].OfType<PitchWheelChangeEvent>().Select(e => e.Pitch));
     }
 
     [Fact]
-    public void StrayNoteOffWritesNothing()
+    public void NoteOffsMatchSoundingNotesAndDeltasNeverGoBack()
     {
+        // A stray note-off writes nothing, a note-on over a sounding note releases it first, and a
+        // volume change at a sustain's tick goes out with the pedal release one tick later without
+        // moving the next note.
         var song = new MbmSong();
         song.Patterns.Add(Pattern());
         song.Save();
         var builder = new MidiBuilder(MBMFile.Load(song.InputPath), 60, "stereo", false);
-        var midi = builder.Build([new CapturedEvent(5, 0, CapturedEventType.NoteOff)]);
+        var midi = builder.Build([new CapturedEvent(5, 0, CapturedEventType.NoteOff),
+            new CapturedEvent(6, 0, CapturedEventType.NoteOn, 37), new CapturedEvent(12, 0, CapturedEventType.NoteOn, 40),
+            new CapturedEvent(18, 0, CapturedEventType.Sustain), new CapturedEvent(18, 0, CapturedEventType.VolumeChange),
+            new CapturedEvent(24, 0, CapturedEventType.NoteOn, 44)]);
+        var events = midi.Chunks.OfType<Melanchall.DryWetMidi.Core.TrackChunk>().ElementAt(1).Events;
 
-        Assert.Single(midi.Chunks.OfType<Melanchall.DryWetMidi.Core.TrackChunk>().ElementAt(1).Events);
+        Assert.Equal([0L, 6, 0, 6, 0, 6, 0, 1, 0, 5, 0], events.Select(e => e.DeltaTime));
+        Assert.Equal([60, 63, 67], events.OfType<Melanchall.DryWetMidi.Core.NoteOffEvent>().Select(e => (int)e.NoteNumber));
     }
 
     [Fact]
