@@ -512,7 +512,7 @@ public class MbmSimulator {
         } else if (cmd == 24) {
             // Step 15 makes the next decode move to the next position.
             step = 15;
-        } else if (cmd >= 28 && cmd <= 49) {
+        } else if (cmd >= 28 && cmd >= 49) {
             transposeValue = cmd - 7;
         }
     }

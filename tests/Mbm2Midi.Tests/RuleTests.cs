@@ -61,12 +61,12 @@ public class RuleTests
     [Fact]
     public void TransposeWrapsNotesFromTheNextDecodedStep()
     {
-        // Commands 28..49 transpose: MBM note 1 wraps to 70 (MIDI 93) under 28 and to 91 (MIDI
-        // 114) under 49. Command 50 is no transpose.
+        // Commands from 49 up transpose by cmd - 55 semitones: MBM note 1 (MIDI 24) wraps to 91
+        // (MIDI 114) under 49 and goes to 6 (MIDI 29) under 60. Command 28 is no transpose.
         var song = new MbmSong();
-        song.Patterns.Add(Pattern(Step((0, 1), (12, 28)), Step((0, 1), (12, 49)), Step((0, 1), (12, 50)), Step((0, 1))));
+        song.Patterns.Add(Pattern(Step((0, 1), (12, 28)), Step((0, 1), (12, 49)), Step((0, 1), (12, 60)), Step((0, 1))));
 
-        Assert.Equal([24, 93, 114, 114], Notes(song.Convert()));
+        Assert.Equal([24, 24, 114, 29], Notes(song.Convert()));
     }
 
     [Fact]
