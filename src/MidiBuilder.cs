@@ -161,7 +161,7 @@ public class MidiBuilder
                     if (currentPitchBend != 0)
                     {
                         currentPitchBend = 0;
-                        var bendReset = new PitchBendEvent((ushort)8192); // center
+                        var bendReset = new PitchBendEvent(8192); // center
                         bendReset.Channel = (FourBitNumber)(byte)midiChannel;
                         bendReset.DeltaTime = deltaTime;
                         trackEvents.Add(bendReset);

@@ -1,5 +1,3 @@
-using Mbm2Midi;
-
 namespace Mbm2Midi;
 
 class Program
