@@ -23,16 +23,16 @@ public class MbmSimulator {
     private long currentTick;
 
     // Per-channel state
-    private readonly int[] lastNoteAudio = new int[9];
-    private readonly int[] lastNoteMusic = new int[9];
-    private readonly int[] lastInstrumentAudio = new int[9];
-    private readonly int[] lastInstrumentMusic = new int[9];
-    private readonly int[] frequencyMode = new int[9];
-    private readonly int[] pitchBendValue = new int[9];
-    private readonly int[] reverbValue = new int[9];
+    private readonly int[] lastNoteAudio = new int[MbmConstants.NumChannels];
+    private readonly int[] lastNoteMusic = new int[MbmConstants.NumChannels];
+    private readonly int[] lastInstrumentAudio = new int[MbmConstants.NumChannels];
+    private readonly int[] lastInstrumentMusic = new int[MbmConstants.NumChannels];
+    private readonly int[] frequencyMode = new int[MbmConstants.NumChannels];
+    private readonly int[] pitchBendValue = new int[MbmConstants.NumChannels];
+    private readonly int[] reverbValue = new int[MbmConstants.NumChannels];
     private readonly byte[] stereoSettings = new byte[10];
-    private readonly byte[] stepBuffer = new byte[13];
-    private readonly bool[] noteIsOn = new bool[9];
+    private readonly byte[] stepBuffer = new byte[MbmConstants.StepBufferSize];
+    private readonly bool[] noteIsOn = new bool[MbmConstants.NumChannels];
 
     // Current pattern data for the active position
     private byte[] currentPatternData = [];
@@ -74,8 +74,8 @@ public class MbmSimulator {
         // Apply chip selection override
         ApplyChipSelectionOverrides();
 
-        for (int i = 0; i < 9; i++) {
-            frequencyMode[i] = 0;
+        for (int i = 0; i < MbmConstants.NumChannels; i++) {
+            frequencyMode[i] = MbmConstants.FrequencyModeNormal;
             pitchBendValue[i] = 0;
             reverbValue[i] = mbmFile.Header.StartReverb[i];
             // Last notes start empty; they are only set by TransposeNote, so a
@@ -93,7 +93,7 @@ public class MbmSimulator {
                 events.Add(new CapturedEvent(0, i, CapturedEventType.InstrumentChangeAudio, startAudio));
             }
             // In drum mode, channels 6-8 belong to the drums and get no music preset or volume.
-            if (i < 6 || !mbmFile.Header.IsDrumMode) {
+            if (i < MbmConstants.FirstDrumChannel || !mbmFile.Header.IsDrumMode) {
                 if (IsMusicChannelActive(i)) {
                     int startMusic = mbmFile.Header.StartInstrumentsMusic[i];
                     if (startMusic >= 1 && startMusic <= 16) {
@@ -110,7 +110,7 @@ public class MbmSimulator {
         }
 
         // 48 is the neutral transpose: TransposeNote adds it and then subtracts 48 again.
-        transposeValue = 48;
+        transposeValue = MbmConstants.DefaultTranspose;
         // Two ticks is the fastest step: one to decode it and one to play it, as with tempo command 23.
         speed = mbmFile.Header.StartTempo;
         if (speed < 2) speed = 2;
@@ -118,8 +118,8 @@ public class MbmSimulator {
         // nothing. The first step is decoded speed-1 ticks later.
         speedCount = speed - 1;
         // Position 255 and step 15 make the first decode roll over to step 0 of position 0.
-        position = 255;
-        step = 15;
+        position = MbmConstants.MaxPosition;
+        step = MbmConstants.MaxStep;
         currentTick = 0;
 
         Array.Clear(stepBuffer, 0, stepBuffer.Length);
@@ -144,17 +144,17 @@ public class MbmSimulator {
         switch (mode) {
             case 0: // MSX-Audio
                 for (int i = 0; i < 10; i++)
-                    stereoSettings[i] = 1; // audio only
+                    stereoSettings[i] = MbmConstants.ChannelAudio; // audio only
                 break;
             case 1: // MSX-Music
-                for (int i = 0; i < 9; i++) {
+                for (int i = 0; i < MbmConstants.NumChannels; i++) {
                     // In drum mode, channels 6-8 are switched off
-                    if (mbmFile.Header.IsDrumMode && i >= 6)
+                    if (mbmFile.Header.IsDrumMode && i >= MbmConstants.FirstDrumChannel)
                         stereoSettings[i] = 0; // off
                     else
-                        stereoSettings[i] = 2; // music only
+                        stereoSettings[i] = MbmConstants.ChannelMusic; // music only
                 }
-                stereoSettings[9] = 2;
+                stereoSettings[9] = MbmConstants.ChannelMusic;
                 break;
             // case 2: leave as-is (stereo)
         }
@@ -164,17 +164,17 @@ public class MbmSimulator {
         switch (chipSelection) {
             case "msx-audio":
                 for (int i = 0; i < 10; i++)
-                    stereoSettings[i] = 1; // audio only
+                    stereoSettings[i] = MbmConstants.ChannelAudio; // audio only
                 break;
             case "msx-music":
-                for (int i = 0; i < 9; i++) {
+                for (int i = 0; i < MbmConstants.NumChannels; i++) {
                     // In drum mode, channels 6-8 are switched off
-                    if (mbmFile.Header.IsDrumMode && i >= 6)
+                    if (mbmFile.Header.IsDrumMode && i >= MbmConstants.FirstDrumChannel)
                         stereoSettings[i] = 0; // off
                     else
-                        stereoSettings[i] = 2; // music only
+                        stereoSettings[i] = MbmConstants.ChannelMusic; // music only
                 }
-                stereoSettings[9] = 2;
+                stereoSettings[9] = MbmConstants.ChannelMusic;
                 break;
             // "stereo": leave as-is
         }
@@ -194,7 +194,7 @@ public class MbmSimulator {
         if (speedCount >= speed) {
             speedCount = 0;
 
-            for (int i = 0; i < 9; i++) {
+            for (int i = 0; i < MbmConstants.NumChannels; i++) {
                 if (stepBuffer[i] != 0) {
                     ProcessChannelEvent(i);
                 }
@@ -203,18 +203,18 @@ public class MbmSimulator {
             PlayMusicDrum();
 
             // Check for ADPCM hit
-            int adpcm = stepBuffer[11] >> 4;
+            int adpcm = stepBuffer[MbmConstants.DrumChannel] >> 4;
             if (adpcm > 0 && adpcm <= 14 && IsAnyAudioChannelActive()) {
                 events.Add(new CapturedEvent(currentTick, -1, CapturedEventType.AdpcmHit, adpcm));
             }
 
-            if (stepBuffer[12] != 0) {
+            if (stepBuffer[MbmConstants.CommandChannel] != 0) {
                 ProcessCommand();
             }
         } else if (speedCount == speed - 1) {
             step++;
 
-            if (step > 15) {
+            if (step > MbmConstants.MaxStep) {
                 step = 0;
                 // Sixteen steps make a pattern. Returning false ends the simulation loop.
                 if (!NextSongPosition()) return false;
@@ -222,11 +222,11 @@ public class MbmSimulator {
 
             DecrunchNextStep();
 
-            for (int i = 0; i < 9; i++) {
+            for (int i = 0; i < MbmConstants.NumChannels; i++) {
                 // Notes are resolved at decode time, and NoteOnEvent later reads the stored value.
                 // Non-note codes leave the last note untouched.
-                if (stepBuffer[i] != 0 && stepBuffer[i] <= 96) {
-                    frequencyMode[i] = 0;
+                if (stepBuffer[i] != 0 && stepBuffer[i] <= MbmConstants.NoteOn) {
+                    frequencyMode[i] = MbmConstants.FrequencyModeNormal;
                     if (IsAudioChannelActive(i)) {
                         TransposeNote(i, lastNoteAudio);
                     }
@@ -248,7 +248,7 @@ public class MbmSimulator {
         // song ends.
         if (position < mbmFile.Header.SongLength) {
             position++;
-        } else if (position == 255) {
+        } else if (position == MbmConstants.MaxPosition) {
             position = 0;
         } else {
             return false; // Song ended
@@ -275,12 +275,12 @@ public class MbmSimulator {
         // A step is 13 bytes: channels 0-8 in bytes 0-8, drums/ADPCM in byte 11, command in byte
         // 12. Codes 243-255 expand to code-242 zeros, so 245 gives 3 zeros. A run that passes byte
         // 13 is cut off, not carried into the next step.
-        while (bufIdx < 13 && patternDataIndex < currentPatternData.Length) {
+        while (bufIdx < MbmConstants.StepBufferSize && patternDataIndex < currentPatternData.Length) {
             byte code = currentPatternData[patternDataIndex++];
 
             if (code >= 243) {
                 int zeros = code - 242;
-                for (int z = 0; z < zeros && bufIdx < 13; z++) {
+                for (int z = 0; z < zeros && bufIdx < MbmConstants.StepBufferSize; z++) {
                     stepBuffer[bufIdx++] = 0;
                 }
             } else {
@@ -289,7 +289,7 @@ public class MbmSimulator {
         }
 
         // If the pattern data runs out, the rest of the step reads as zeros, meaning "no event".
-        while (bufIdx < 13) {
+        while (bufIdx < MbmConstants.StepBufferSize) {
             stepBuffer[bufIdx++] = 0;
         }
     }
@@ -322,26 +322,26 @@ public class MbmSimulator {
         // Code ranges: 1-96 note, 97 off, 98-113 instrument 1-16, 114-176 volume 0-62, 177-179
         // stereo 1-3, 180-198 link -9..+9, 199-217 pitch -9..+9, 224-230 reverb -3..+3, 237
         // sustain, 238+ modulation. Zero never arrives here.
-        if (val <= 96) {
+        if (val <= MbmConstants.NoteOn) {
             NoteOnEvent(channel);
-        } else if (val == 97) {
+        } else if (val == MbmConstants.NoteOff) {
             NoteOffEvent(channel);
-        } else if (val < 114) {
+        } else if (val < MbmConstants.VolumeChange) {
             InstrumentChangeEvent(channel);
-        } else if (val < 177) {
+        } else if (val < MbmConstants.StereoSet) {
             VolumeChangeEvent(channel);
-        } else if (val < 180) {
+        } else if (val < MbmConstants.NoteLink) {
             StereoChangeEvent(channel);
-        } else if (val < 199) {
+        } else if (val < MbmConstants.Pitch) {
             NoteLinkEvent(channel);
-        } else if (val < 218) {
+        } else if (val < MbmConstants.BrightnessNegative) {
             PitchEvent(channel);
         // Jump table gap (218-223) — ignored
-        } else if (val >= 224) {
-            if (val < 231) {
+        } else if (val >= MbmConstants.Reverb) {
+            if (val < MbmConstants.BrightnessPositive) {
                 ReverbChangeEvent(channel);
-            } else if (val >= 237) {
-                if (val == 237) {
+            } else if (val >= MbmConstants.Sustain) {
+                if (val == MbmConstants.Sustain) {
                     SustainEvent(channel);
                 } else {
                     ModulationEvent(channel);
@@ -366,14 +366,14 @@ public class MbmSimulator {
         }
 
         // A note outside 1..96, such as 0 before any note was decoded, emits no NoteOn.
-        if (note >= 1 && note <= 96) {
+        if (note >= 1 && note <= MbmConstants.NoteOn) {
             events.Add(new CapturedEvent(currentTick, channel, CapturedEventType.NoteOn, note));
             noteIsOn[channel] = true;
         }
     }
 
     private void NoteOffEvent(int channel) {
-        frequencyMode[channel] = 0;
+        frequencyMode[channel] = MbmConstants.FrequencyModeNormal;
         if (noteIsOn[channel]) {
             events.Add(new CapturedEvent(currentTick, channel, CapturedEventType.NoteOff));
             noteIsOn[channel] = false;
@@ -381,8 +381,8 @@ public class MbmSimulator {
     }
 
     private void InstrumentChangeEvent(int channel) {
-        frequencyMode[channel] = 0;
-        int instNum = stepBuffer[channel] - 98 + 1;
+        frequencyMode[channel] = MbmConstants.FrequencyModeNormal;
+        int instNum = stepBuffer[channel] - MbmConstants.InstrumentChange + 1;
         if (IsAudioChannelActive(channel)) {
             lastInstrumentAudio[channel] = instNum;
             events.Add(new CapturedEvent(currentTick, channel, CapturedEventType.InstrumentChangeAudio, instNum));
@@ -399,13 +399,13 @@ public class MbmSimulator {
     }
 
     private void VolumeChangeEvent(int channel) {
-        int volNum = stepBuffer[channel] - 114;
+        int volNum = stepBuffer[channel] - MbmConstants.VolumeChange;
         events.Add(new CapturedEvent(currentTick, channel, CapturedEventType.VolumeChange, volNum));
     }
 
     private void StereoChangeEvent(int channel) {
-        frequencyMode[channel] = 0;
-        int stereo = stepBuffer[channel] - 177 + 1;
+        frequencyMode[channel] = MbmConstants.FrequencyModeNormal;
+        int stereo = stepBuffer[channel] - MbmConstants.StereoSet + 1;
         stereoSettings[channel] = (byte)stereo;
         events.Add(new CapturedEvent(currentTick, channel, CapturedEventType.StereoChange, stereo));
     }
@@ -418,14 +418,14 @@ public class MbmSimulator {
         lastNoteMusic[channel] += linkOffset;
 
         int note = IsAudioChannelActive(channel) ? lastNoteAudio[channel] : lastNoteMusic[channel];
-        if (note >= 1 && note <= 96) {
+        if (note >= 1 && note <= MbmConstants.NoteOn) {
             events.Add(new CapturedEvent(currentTick, channel, CapturedEventType.NoteLink, note));
         }
     }
 
     private void PitchEvent(int channel) {
         int pitch = stepBuffer[channel] - 208;
-        frequencyMode[channel] = 1;
+        frequencyMode[channel] = MbmConstants.FrequencyModePitchBend;
         pitchBendValue[channel] = pitch > 127 ? pitch - 256 : pitch;
         events.Add(new CapturedEvent(currentTick, channel, CapturedEventType.PitchBend, pitchBendValue[channel]));
     }
@@ -435,7 +435,7 @@ public class MbmSimulator {
     }
 
     private void SustainEvent(int channel) {
-        frequencyMode[channel] = 0;
+        frequencyMode[channel] = MbmConstants.FrequencyModeNormal;
         events.Add(new CapturedEvent(currentTick, channel, CapturedEventType.Sustain));
         // noteIsOn is cleared without a NoteOff, so the next NoteOn does not release the sustained
         // note.
@@ -444,29 +444,29 @@ public class MbmSimulator {
 
     private void ModulationEvent(int channel) {
         // This starts the modulation cycle at the first ModulationValues entry on the next tick.
-        frequencyMode[channel] = 2;
+        frequencyMode[channel] = MbmConstants.FrequencyModeModulation;
     }
 
     /// <summary>
     /// Process pitch/modulation effects every tick.
     /// </summary>
     private void HandleFrequencyMode() {
-        for (int i = 0; i < 9; i++) {
-            if (frequencyMode[i] == 1) {
+        for (int i = 0; i < MbmConstants.NumChannels; i++) {
+            if (frequencyMode[i] == MbmConstants.FrequencyModePitchBend) {
                 // Pitch bend mode - only emit every 3rd tick to avoid flooding
                 if (currentTick % 3 == 0) {
                     events.Add(new CapturedEvent(
                         currentTick, i, CapturedEventType.PitchBend, pitchBendValue[i] * 3));
                 }
-            } else if (frequencyMode[i] >= 2) {
+            } else if (frequencyMode[i] >= MbmConstants.FrequencyModeModulation) {
                 // Modulation mode
-                int modIdx = frequencyMode[i] - 2;
+                int modIdx = frequencyMode[i] - MbmConstants.FrequencyModeModulation;
                 int modValue = MbmConstants.ModulationValues[modIdx];
                 events.Add(new CapturedEvent(currentTick, i, CapturedEventType.PitchBend, modValue));
                 // One entry is used per tick, wrapping back to the first entry after the last.
                 frequencyMode[i]++;
-                if (frequencyMode[i] >= 2 + MbmConstants.ModulationValues.Length) {
-                    frequencyMode[i] = 2;
+                if (frequencyMode[i] >= MbmConstants.FrequencyModeModulation + MbmConstants.ModulationValues.Length) {
+                    frequencyMode[i] = MbmConstants.FrequencyModeModulation;
                 }
             }
         }
@@ -476,12 +476,12 @@ public class MbmSimulator {
     /// Handle MSX-Music drum events on event ticks.
     /// </summary>
     private void PlayMusicDrum() {
-        int drum = stepBuffer[11] & 0x0F;
+        int drum = stepBuffer[MbmConstants.DrumChannel] & 0x0F;
         if (drum == 0) return;
 
         // Drum numbers 1..15 index the 15-byte setup table.
         int drumVal = mbmFile.Header.DrumSetupMusicPsg[drum - 1];
-        bool musicDrums = (stereoSettings[9] & 2) != 0;
+        bool musicDrums = (stereoSettings[9] & MbmConstants.ChannelMusic) != 0;
 
         int audioDrum = 0;
         if (mbmFile.Header.IsDrumMode && musicDrums) {
@@ -503,35 +503,35 @@ public class MbmSimulator {
     }
 
     private void ProcessCommand() {
-        int cmd = stepBuffer[12];
+        int cmd = stepBuffer[MbmConstants.CommandChannel];
 
-        if (cmd <= 23) {
+        if (cmd <= MbmConstants.CommandTempo) {
             // Commands 0..23 map to 25..2 ticks per step.
             speed = 25 - cmd;
             events.Add(new CapturedEvent(currentTick, -1, CapturedEventType.TempoChange, speed));
-        } else if (cmd == 24) {
+        } else if (cmd == MbmConstants.CommandPatternEnd) {
             // Step 15 makes the next decode move to the next position.
-            step = 15;
-        } else if (cmd >= 28 && cmd >= 49) {
+            step = MbmConstants.MaxStep;
+        } else if (cmd >= MbmConstants.CommandStatusByte && cmd >= MbmConstants.CommandTranspose) {
             transposeValue = cmd - 7;
         }
     }
 
     private bool IsAudioChannelActive(int channel) {
         // Bit 0 enables MSX-Audio and bit 1 enables MSX-Music, so 3 means both chips.
-        return (stereoSettings[channel] & 1) != 0;
+        return (stereoSettings[channel] & MbmConstants.ChannelAudio) != 0;
     }
 
     private bool IsMusicChannelActive(int channel) {
-        bool active = (stereoSettings[channel] & 2) != 0;
+        bool active = (stereoSettings[channel] & MbmConstants.ChannelMusic) != 0;
         if (mbmFile.Header.IsDrumMode) {
-            active = active && channel < 6;
+            active = active && channel < MbmConstants.FirstDrumChannel;
         }
         return active;
     }
 
     private bool IsAnyAudioChannelActive() {
-        for (int i = 0; i < 9; i++) {
+        for (int i = 0; i < MbmConstants.NumChannels; i++) {
             if (IsAudioChannelActive(i)) return true;
         }
         return false;
