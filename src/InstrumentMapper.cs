@@ -55,10 +55,10 @@ public static class InstrumentMapper
         if (instrumentIndex < 1 || instrumentIndex > 16) return 80; // Square Wave fallback
 
         // Read 9-byte OPLL voice bank entry
-        byte[] bankBytes = new byte[9];
+        byte[] bankBytes = new byte[MbmConstants.AudioInstrumentDataSize];
         // This copies one row of the two-dimensional voice data, and the lookup takes it as a
         // single 9-byte array. The row index is the 0-based instrument slot.
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < MbmConstants.AudioInstrumentDataSize; i++)
             bankBytes[i] = mbmFile.Header.VoiceDataAudio[instrumentIndex - 1, i];
 
         // Null means the bytes matched no known voice. That gets the same Square Wave fallback as

@@ -52,7 +52,7 @@ public class MBMFile {
 
         // VoiceDataAudio[16][9]
         for (int i = 0; i < 16; i++) {
-            for (int j = 0; j < 9; j++) {
+            for (int j = 0; j < MbmConstants.AudioInstrumentDataSize; j++) {
                 Header.VoiceDataAudio[i, j] = r.ReadByte();
             }
         }
@@ -85,11 +85,11 @@ public class MBMFile {
         Header.GlobalChipMode = r.ReadByte();
 
         // StartInstruments
-        for (int i = 0; i < 9; i++) {
+        for (int i = 0; i < MbmConstants.NumChannels; i++) {
             Header.StartInstrumentsAudio[i] = r.ReadByte();
         }
 
-        for (int i = 0; i < 9; i++) {
+        for (int i = 0; i < MbmConstants.NumChannels; i++) {
             Header.StartInstrumentsMusic[i] = r.ReadByte();
         }
 
@@ -120,7 +120,7 @@ public class MBMFile {
         }
 
         // Drum frequencies for music (3x3 words)
-        for (int i = 0; i < 3; i++) {
+        for (int i = 0; i < MbmConstants.NumDrumChannels; i++) {
             for (int j = 0; j < 3; j++) {
                 Header.DrumFrequenciesMusic[i, j] = r.ReadUInt16();
             }
@@ -130,7 +130,7 @@ public class MBMFile {
         _ = r.ReadBytes(2);
 
         // StartReverb (9 bytes)
-        for (int i = 0; i < 9; i++) {
+        for (int i = 0; i < MbmConstants.NumChannels; i++) {
             Header.StartReverb[i] = r.ReadByte();
         }
 

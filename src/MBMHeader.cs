@@ -19,7 +19,7 @@ public class MBMHeader
     /// <summary>
     /// 16 voices, each 9 bytes long. The second dimension must match AudioInstrumentDataSize.
     /// </summary>
-    public byte[,] VoiceDataAudio = new byte[16, 9];
+    public byte[,] VoiceDataAudio = new byte[16, MbmConstants.AudioInstrumentDataSize];
     public byte[] InstrumentListAudio = new byte[16];
     /// <summary>
     /// The array starts with 16 null slots, so each entry must be assigned before its members are
@@ -34,8 +34,8 @@ public class MBMHeader
     /// <summary>
     /// One starting instrument per channel, 9 in total, indexed like the channels.
     /// </summary>
-    public byte[] StartInstrumentsAudio = new byte[9];
-    public byte[] StartInstrumentsMusic = new byte[9];
+    public byte[] StartInstrumentsAudio = new byte[MbmConstants.NumChannels];
+    public byte[] StartInstrumentsMusic = new byte[MbmConstants.NumChannels];
     public byte[,] OriginalInstrumentData = new byte[6, 8];
     public byte[] OriginalInstrumentProg = new byte[6];
     public string SampleKitName = "";
@@ -44,10 +44,10 @@ public class MBMHeader
     /// <summary>
     /// 3 by 3 values. The first index has the same size as NumDrumChannels.
     /// </summary>
-    public ushort[,] DrumFrequenciesMusic = new ushort[3, 3];
+    public ushort[,] DrumFrequenciesMusic = new ushort[MbmConstants.NumDrumChannels, 3];
     /// <summary>
     /// One reverb value per channel, 9 in total, parallel to StartInstrumentsAudio and
     /// StartInstrumentsMusic.
     /// </summary>
-    public byte[] StartReverb = new byte[9];
+    public byte[] StartReverb = new byte[MbmConstants.NumChannels];
 }

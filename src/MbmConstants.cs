@@ -306,14 +306,14 @@ public static class MbmConstants
     {
         // Null input or input shorter than 9 bytes gives null. Longer arrays are accepted, and
         // bytes after index 8 are ignored.
-        if (voiceData == null || voiceData.Length < 9)
+        if (voiceData == null || voiceData.Length < AudioInstrumentDataSize)
             return null;
 
         // Match by 9-byte comparison, ignoring byte 3
         foreach (var preset in AudioVoicePresets)
         {
             bool match = true;
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < AudioInstrumentDataSize; i++)
             {
                 // Byte 3 takes no part in the match. Voices that differ only there, such as
                 // {97,97,27,0,...} against the same bytes with 64 at index 3, resolve to the same

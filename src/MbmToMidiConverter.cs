@@ -78,8 +78,8 @@ public class MbmToMidiConverter {
             Console.WriteLine();
             Console.WriteLine("Instruments (MSX-Audio):");
             for (int i = 0; i < 16; i++) {
-                var voice = new byte[9];
-                for (int j = 0; j < 9; j++) voice[j] = mbmFile.Header.VoiceDataAudio[i, j];
+                var voice = new byte[MbmConstants.AudioInstrumentDataSize];
+                for (int j = 0; j < MbmConstants.AudioInstrumentDataSize; j++) voice[j] = mbmFile.Header.VoiceDataAudio[i, j];
                 string name = MbmConstants.LookupAudioVoiceName(voice) ?? "Custom";
                 // All-zero voice slots count as unused and are not listed.
                 bool isEmpty = voice.All(b => b == 0);

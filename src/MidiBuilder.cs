@@ -11,10 +11,10 @@ public class MidiBuilder
     private readonly bool verbose;
 
     // Per-channel tracking
-    private readonly int[] currentNote = new int[9];
-    private readonly int[] currentGmProgram = new int[9];
-    private readonly int[] currentVolume = new int[9];
-    private readonly long[] cumulativePitchBend = new long[9];
+    private readonly int[] currentNote = new int[MbmConstants.NumChannels];
+    private readonly int[] currentGmProgram = new int[MbmConstants.NumChannels];
+    private readonly int[] currentVolume = new int[MbmConstants.NumChannels];
+    private readonly long[] cumulativePitchBend = new long[MbmConstants.NumChannels];
 
     public MidiBuilder(MBMFile mbmFile, int updateHz, string chipSelection, bool verbose)
     {
@@ -44,7 +44,7 @@ public class MidiBuilder
         midiFile.Chunks.Add(tempoTrack);
 
         // Tracks 1-9: Channel melodic tracks
-        for (int ch = 0; ch < 9; ch++)
+        for (int ch = 0; ch < MbmConstants.NumChannels; ch++)
         {
             var trackChunk = BuildMelodicTrack(ch, events);
             midiFile.Chunks.Add(trackChunk);
