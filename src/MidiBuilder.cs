@@ -252,10 +252,10 @@ public class MidiBuilder
                     if (activeNote >= 0)
                     {
                         // Sustain pedal on
-                        var sustainRelease = new ControlChangeEvent((SevenBitNumber)64, (SevenBitNumber)127);
-                        sustainRelease.Channel = (FourBitNumber)(byte)midiChannel;
-                        sustainRelease.DeltaTime = deltaTime;
-                        trackEvents.Add(sustainRelease);
+                        var sustainOn = new ControlChangeEvent((SevenBitNumber)64, (SevenBitNumber)127);
+                        sustainOn.Channel = (FourBitNumber)(byte)midiChannel;
+                        sustainOn.DeltaTime = deltaTime;
+                        trackEvents.Add(sustainOn);
                         deltaTime = 0;
 
                         // Also send note-off
